@@ -18,8 +18,8 @@ public partial class InstallerForm : Form
     /// </summary>
     private const int DWMWA_USE_IMMERSIVE_DARK_MODE = 20;
 
-    [LibraryImport("dwmapi.dll")]
-    private static partial int DwmSetWindowAttribute(nint hwnd, int attr, ref int attrValue, int attrSize);
+    [DllImport("dwmapi.dll")]
+    private static extern int DwmSetWindowAttribute(nint hwnd, int attr, ref int attrValue, int attrSize);
     
     /// <summary>
     /// Created once per form and shared by the version selection panel and both background runs.

@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Windows.Forms;
 using System.Diagnostics.CodeAnalysis;
+using QualeZa.Services;
 
 namespace QualeZa.Panels;
 
@@ -15,6 +16,15 @@ public class VersionSelectionPanel : Panel
     /// the year back out of that text, so the item format and the parser must change together.
     /// </summary>
     private readonly CheckedListBox _revitVersionsList;
+
+    /// <summary>
+    /// Initializes a new instance of the VersionSelectionPanel with the versions the engine finds.
+    /// </summary>
+    /// <param name="installerEngine">The engine whose available Revit versions are displayed.</param>
+    public VersionSelectionPanel(InstallerEngine installerEngine)
+        : this(installerEngine.GetAvailableRevitVersions(), DefaultNoVersionsAction)
+    {
+    }
     
     /// <summary>
     /// Initializes a new instance of the VersionSelectionPanel.
