@@ -229,6 +229,7 @@ public partial class InstallerForm : Form
         Controls.Add(_nextButton);
         Controls.Add(_backButton);
         Controls.Add(_cancelButton);
+        Controls.Add(_helpButton);
     }
 
     private void ShowWelcomePanel()
