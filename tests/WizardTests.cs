@@ -63,7 +63,12 @@ public class WizardTests : IDisposable
         NextButton.PerformClick();
         var versions = CurrentPanel.Controls.OfType<CheckedListBox>().Single();
         Assert.Equal(new object[] { "Autodesk Revit 2025", "Autodesk Revit 2026" }, versions.CheckedItems.Cast<object>());
-        versions.SetItemChecked(0, false);
+        Click(CurrentPanel.Controls.OfType<Button>().Single(b => b.Text == "Deselect All"));
+        NextButton.PerformClick();
+        Assert.Equal(new[] { "No Version Selected" }, _boxTitles);
+        Assert.IsType<VersionSelectionPanel>(CurrentPanel);
+        _boxTitles.Clear();
+        versions.SetItemChecked(1, true);
         NextButton.PerformClick();
 
         var completion = WaitForCompletion();
