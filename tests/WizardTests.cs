@@ -70,6 +70,9 @@ public class WizardTests : IDisposable
         _boxTitles.Clear();
         versions.SetItemChecked(1, true);
         NextButton.PerformClick();
+        // Closing from the title bar while the run goes on leaves the form open.
+        _form.Close();
+        Assert.False(_form.IsDisposed);
 
         var completion = WaitForCompletion();
         Assert.Contains(completion.Controls.OfType<Label>(), l => l.Text == "Installation Complete");

@@ -225,6 +225,8 @@ public partial class InstallerForm : Form
             }
         };
         _cancelButton.Click += (s, e) => Close();
+        // The title bar's close is refused too while a run keeps Cancel disabled.
+        FormClosing += (s, e) => e.Cancel = e.CloseReason == CloseReason.UserClosing && !_cancelButton.Enabled;
 
         Controls.Add(_nextButton);
         Controls.Add(_backButton);
@@ -362,8 +364,8 @@ public partial class InstallerForm : Form
             }
 
             ShowInstallationPanel();
-            // Disabling Cancel during the run keeps the form from closing while the background
-            // task still updates its panels.
+            // Disabling Cancel during the run, which also refuses the title bar's close, keeps the
+            // form from closing while the background task still updates its panels.
             SetButtonStates(false, false, false);
             PerformInstallation(selectedVersions);
         }
