@@ -110,6 +110,7 @@ public class WizardTests : IDisposable
     {
         ClickCard("Install Plugin");
         var terms = Assert.IsType<TermsPanel>(CurrentPanel);
+        Assert.Contains(Field<Button>(_form, "_helpButton"), _form.Controls.Cast<Control>());
         var text = terms.Controls.OfType<RichTextBox>().Single().Text;
         Assert.Contains("LIMITED LIABILITY", text);
         Assert.DoesNotContain("Terms and conditions not found", text);
