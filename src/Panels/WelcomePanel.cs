@@ -82,12 +82,11 @@ public class WelcomePanel : Panel
         {
             // The name must match the manifest resource name exactly. A null stream, or any
             // exception while decoding, falls through to the text label below.
-            using var stream = assembly.GetManifestResourceStream("URA_icon.png");
+            var stream = assembly.GetManifestResourceStream("URA_icon.png");
             if (stream != null)
             {
-                // Image.FromStream generally expects its stream to stay open for the image's
-                // lifetime, but the using disposes it when the method returns; the image is handed
-                // to the PictureBox here.
+                // Image.FromStream expects its stream to stay open for the image's lifetime, so the
+                // stream is left open; the image is handed to the PictureBox here.
                 return new PictureBox
                 {
                     Image = Image.FromStream(stream),
@@ -222,7 +221,8 @@ public class WelcomePanel : Panel
             {
                 // A null or empty iconResource never reaches this lookup, which is why the
                 // uninstall card passes null to get the text icon only.
-                using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(iconResource);
+                // Left open, as the image reads from its stream for as long as it lives.
+                var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(iconResource);
                 if (stream != null)
                 {
                     var img = Image.FromStream(stream);
