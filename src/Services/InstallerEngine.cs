@@ -444,9 +444,8 @@ public class InstallerEngine
             }
         }
 
-        // Only the {ASSEMBLY_PATH} token is substituted. The path is inserted as-is into the XML
-        // text.
-        var content = template.Replace("{ASSEMBLY_PATH}", assemblyPath);
+        // Only the {ASSEMBLY_PATH} token is substituted. The path is escaped for the XML text.
+        var content = template.Replace("{ASSEMBLY_PATH}", SecurityElement.Escape(assemblyPath));
         File.WriteAllText(addinPath, content);
     }
 
