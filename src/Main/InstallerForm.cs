@@ -408,14 +408,15 @@ public partial class InstallerForm : Form
     }
 
     /// <summary>
-    /// The previous panel is only removed from Controls, not disposed; each Show method builds a
-    /// new panel instance.
+    /// The previous panel is removed from Controls and disposed; each Show method builds a new
+    /// panel instance.
     /// </summary>
     private void ShowPanel(Panel panel)
     {
         if (_currentPanel != null)
         {
             Controls.Remove(_currentPanel);
+            _currentPanel.Dispose();
         }
 
         _currentPanel = panel;
