@@ -239,13 +239,13 @@ public partial class InstallerForm : Form
         _welcomePanel = new WelcomePanel();
         // Next starts disabled here because the terms are not yet accepted; Back is enabled to
         // return to the welcome panel.
-        _welcomePanel.InstallRequested += (sender, eventHandler) =>
+        _welcomePanel.InstallRequested += (sender, e) =>
         {
             _isUninstallMode = false;
             ShowTermsPanel();
             SetButtonStates(false, true);
         };
-        _welcomePanel.UninstallRequested += (sender, eventHandler) =>
+        _welcomePanel.UninstallRequested += (sender, e) =>
         {
             // Set before the prompt, so choosing No still leaves the form in uninstall mode until
             // Install is picked again.

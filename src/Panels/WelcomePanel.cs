@@ -302,9 +302,9 @@ public class WelcomePanel : Panel
         
         // The same delegate instances go to the card and every child, so hovering or clicking any
         // part of the card acts like the card itself.
-        EventHandler mouseEnter = (sender, eventHandler) => card.BackColor = hoverColor;
-        EventHandler mouseLeave = (sender, eventHandler) => card.BackColor = normalColor;
-        EventHandler clickHandler = (sender, eventHandler) => onClick();
+        EventHandler mouseEnter = (sender, e) => card.BackColor = hoverColor;
+        EventHandler mouseLeave = (sender, e) => card.BackColor = normalColor;
+        EventHandler clickHandler = (sender, e) => onClick();
         
         // Moving the pointer from the card onto a child raises MouseLeave on the card and
         // MouseEnter on the child, so the hover colour is reset and set again between the two
