@@ -329,7 +329,7 @@ public class WelcomePanel : Panel
     {
         // The install event is raised only when the check returns true, meaning Revit is not
         // running or was closed after the prompt.
-        if (IsRevitRunningAndPromptUser())
+        if (ConfirmRevitIsClosed())
         {
             InstallRequested?.Invoke(this, EventArgs.Empty);
         }
@@ -340,7 +340,7 @@ public class WelcomePanel : Panel
     /// </summary>
     private void HandleUninstallClick()
     {
-        if (IsRevitRunningAndPromptUser())
+        if (ConfirmRevitIsClosed())
         {
             UninstallRequested?.Invoke(this, EventArgs.Empty);
         }
@@ -352,7 +352,7 @@ public class WelcomePanel : Panel
     /// </summary>
     /// <returns>True if Revit is not running or user confirmed to proceed; false otherwise.</returns>
     [ExcludeFromCodeCoverage]
-    private bool IsRevitRunningAndPromptUser()
+    private bool ConfirmRevitIsClosed()
     {
         // A Cancel on the first prompt, or Revit still being found on the recheck after OK,
         // returns false and the request event is not raised. OK is trusted only after a second
