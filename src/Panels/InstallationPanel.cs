@@ -62,7 +62,7 @@ namespace QualeZa.Panels
         {
             if (InvokeRequired)
             {
-                Invoke(new Action<string>(Log), new object[] { message });
+                Invoke(new Action<string>(Log), message);
                 return;
             }
 
@@ -81,7 +81,7 @@ namespace QualeZa.Panels
 
             if (InvokeRequired)
             {
-                Invoke(new Action<int, int, string>(UpdateProgress), new object[] { current, total, status });
+                Invoke(new Action<int, int, string>(UpdateProgress), current, total, status);
                 return;
             }
 

@@ -66,12 +66,9 @@ namespace QualeZa.Panels
                 // Load the full terms and conditions from the embedded resource
                 var assembly = System.Reflection.Assembly.GetExecutingAssembly();
 
-                // The terms file is embedded as "terms.txt"
-                var termsFileName = "terms.txt";
-
                 // The resource name must match exactly, including any default-namespace prefix the
                 // build adds. Otherwise the stream is null and the fallback text is used.
-                using (Stream? stream = assembly.GetManifestResourceStream(termsFileName))
+                using (Stream? stream = assembly.GetManifestResourceStream("terms.txt"))
                 {
                     if (stream != null)
                     {

@@ -225,10 +225,9 @@ public class WelcomePanel : Panel
                 var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(iconResource);
                 if (stream != null)
                 {
-                    var img = Image.FromStream(stream);
                     iconControl = new PictureBox
                     {
-                        Image = img,
+                        Image = Image.FromStream(stream),
                         SizeMode = PictureBoxSizeMode.Zoom,
                         Size = new Size(50, 50),
                         Location = new Point(20, 25),
