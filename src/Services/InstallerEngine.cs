@@ -286,7 +286,7 @@ public class InstallerEngine
         // Try multiple possible locations for plugin files
         var possiblePluginDirs = new[]
         {
-            Path.Combine(installerPath, "DalveBex"),     // Subdirectory
+            Path.Combine(installerPath, PluginName),     // Subdirectory
             installerPath,                                    // Same directory
         };
 
